@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace AlveTor.Tests
+{
+    // KeePass started as its own program with the plugin installed, and the proxy as the browser
+    // starts it.
+    [Collection("KeePass")]
+    public class ProgramTests
+    {
+        static readonly string Bin = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location);
+
+        static Process Run(string exe, string args, string home, string socket)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + args)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["HOME"] = home;
+            psi.EnvironmentVariables["TMPDIR"] = home;
+            psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            psi.EnvironmentVariables.Remove("XDG_RUNTIME_DIR");
+            psi.EnvironmentVariables["TW_SOCKET"] = socket;
+            return Process.Start(psi);
+        }
+
+        static byte[] Frame(string json)
+        {
+            var b = Encoding.UTF8.GetBytes(json);
+            var r = new byte[b.Length + 4];
+            BitConverter.GetBytes(b.Length).CopyTo(r, 0);
+            b.CopyTo(r, 4);
+            return r;
+        }
+
+        static string ReadFrame(Stream s)
+        {
+            var r = new BinaryReader(s);
+            return Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()));
+        }
+
+        [Fact]
+        public void KeePassLoadsThePluginWhichListensAnswersAndRemovesItsSocketOnExit()
+        {
+            string home = Kit.TempDir(), socket = Path.Combine(home, "sock"), db = Path.Combine(home, "t.kdbx");
+            Kit.NewDb(db);
+            var kp = Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, socket);
+            try
+            {
+                Kit.Wait(() => File.Exists(socket), 60000);
+                using (var b = new Browser(socket))
+                    Assert.Equal("true", b.ChangeKeys()["success"]);
+
+                // the proxy relays a framed request to the running plugin and frames its reply
+                var proxy = Run("AlveTorProxy.exe", "", home, socket);
+                var req = Frame("{\"action\":\"change-public-keys\",\"publicKey\":\"" + Convert.ToBase64String(new byte[32])
+                    + "\",\"nonce\":\"" + Convert.ToBase64String(new byte[24]) + "\",\"clientID\":\"p\"}");
+                proxy.StandardInput.BaseStream.Write(req, 0, req.Length);
+                proxy.StandardInput.BaseStream.Flush();
+                var reply = Kit.Obj(Kit.Json.DeserializeObject(ReadFrame(proxy.StandardOutput.BaseStream)));
+                Assert.Equal("AQAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", reply["nonce"]);
+                proxy.Kill();
+
+                Run("KeePass.exe", "-exit-all", home, socket).WaitForExit();
+                Assert.True(kp.WaitForExit(30000));
+                Assert.False(File.Exists(socket));
+            }
+            finally { if (!kp.HasExited) kp.Kill(); }
+        }
+
+        [Fact]
+        public void ProxyWithNoPluginListeningWritesTheNotRunningErrorAndExits1()
+        {
+            string home = Kit.TempDir();
+            var proxy = Run("AlveTorProxy.exe", "", home, Path.Combine(home, "none"));
+            var reply = Kit.Obj(Kit.Json.DeserializeObject(ReadFrame(proxy.StandardOutput.BaseStream)));
+            Assert.True(proxy.WaitForExit(10000));
+            Assert.Equal("not-running", reply["errorCode"]);
+            Assert.Equal(1, proxy.ExitCode);
+        }
+    }
+}
