@@ -96,15 +96,22 @@ namespace AlveTor.Tests
 
         public static string Read(PwEntry pe, string field) { return Ui(() => pe.Strings.ReadSafe(field)); }
 
+        public static Form Dialog(Func<Form, bool> match)
+        {
+            Form f = null;
+            Wait(() => (f = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && match(x)))) != null);
+            return f;
+        }
+
         // Waits for a plugin dialog whose title holds the text, lets fill change it, clicks its
         // OK or Cancel button and returns the dialog's text.
         public static string Answer(string title, bool ok, Action<Form> fill = null)
         {
-            Form f = null;
-            Wait(() => (f = Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Text.Contains(title)))) != null);
+            Form f = Dialog(x => x.Text.Contains(title));
             return Ui(() =>
             {
-                string text = string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text));
+                string text = string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)
+                    .Concat(f.Controls.OfType<ListBox>().SelectMany(l => l.Items.Cast<object>().Select(o => o.ToString()))));
                 if (fill != null) fill(f);
                 ((Button)(ok ? f.AcceptButton : f.CancelButton)).PerformClick();
                 return text;
