@@ -107,15 +107,15 @@ namespace AlveTor.Tests
         // OK or Cancel button and returns the dialog's text.
         public static string Answer(string title, bool ok, Action<Form> fill = null)
         {
-            Form f = Dialog(x => x.Text.Contains(title));
-            return Ui(() =>
+            Form f = Dialog(x => x.GetType() == typeof(Form) && x.Text.Contains(title));
+            string text = Ui(() =>
             {
-                string text = string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)
-                    .Concat(f.Controls.OfType<ListBox>().SelectMany(l => l.Items.Cast<object>().Select(o => o.ToString()))));
                 if (fill != null) fill(f);
-                ((Button)(ok ? f.AcceptButton : f.CancelButton)).PerformClick();
-                return text;
+                return string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)
+                    .Concat(f.Controls.OfType<ListBox>().SelectMany(l => l.Items.Cast<object>().Select(o => o.ToString()))));
             });
+            Main.BeginInvoke(new Action(() => ((Button)(ok ? f.AcceptButton : f.CancelButton)).PerformClick()));
+            return text;
         }
 
         public static void NoDialog()
@@ -123,14 +123,11 @@ namespace AlveTor.Tests
             Assert.False(Ui(() => Application.OpenForms.Cast<Form>().Any(x => x.Visible && x.Text.StartsWith("CalvoLia Connect"))));
         }
 
-        // Clicks a plugin menu item without waiting for what it opens.
-        public static void Click(ToolStripItemCollection menu, string item)
+        // Clicks a plugin menu item without waiting for what it opens; EndInvoke waits for it.
+        public static IAsyncResult Click(ToolStripItemCollection menu, string item)
         {
-            Ui(() =>
-            {
-                var it = Find(menu, item);
-                Main.BeginInvoke(new Action(() => it.PerformClick()));
-            });
+            var it = Ui(() => Find(menu, item));
+            return Main.BeginInvoke(new Action(() => it.PerformClick()));
         }
 
         private static ToolStripMenuItem Find(ToolStripItemCollection items, string text)
@@ -184,7 +181,7 @@ namespace AlveTor.Tests
 
         public readonly string ClientId = Guid.NewGuid().ToString();
         public readonly byte[] Pk = new byte[32], Sk = new byte[32];
-        public byte[] ServerPk;
+        public byte[] ServerPk = new byte[32];
         public string Id, IdKey;
         private readonly NetworkStream stream;
 

@@ -16,8 +16,9 @@ namespace AlveTor.Tests
             var login = Kit.Entry("Merge login", "https://merge.example", "mia", "pw1");
             var pk = Kit.Entry("merge.example", null, "mia", null, "KPEX_PASSKEY_PRIVATE_KEY_PEM", "pem",
                 "KPEX_PASSKEY_RELYING_PARTY", "merge.example", "KPEX_PASSKEY_USERNAME", "mia", "KPEX_PASSKEY_CREDENTIAL_ID", "mergecred");
-            Kit.Click(Kit.Main.MainMenuStrip.Items, "Merge passkeys");
+            var click = Kit.Click(Kit.Main.MainMenuStrip.Items, "Merge passkeys");
             Assert.Contains("merge.example (mia)", Kit.Answer("Merge passkeys", true));
+            Kit.Main.EndInvoke(click);
             Assert.Equal("mergecred", Kit.Read(login, "KPEX_PASSKEY_CREDENTIAL_ID"));
             Assert.Equal("pw1", Kit.Read(login, PwDefs.PasswordField));
             Assert.True(Kit.Ui(() => pk.ParentGroup.Uuid.Equals(Kit.Db.RecycleBinUuid)));
@@ -29,8 +30,9 @@ namespace AlveTor.Tests
             var pe = Kit.Entry("Remove", "https://remove.example", "rob", "pw2", "KPEX_PASSKEY_PRIVATE_KEY_PEM", "pem",
                 "KPEX_PASSKEY_RELYING_PARTY", "remove.example", "KPEX_PASSKEY_CREDENTIAL_ID", "rmcred");
             Kit.Select(pe);
-            Kit.Click(Kit.Main.EntryContextMenu.Items, "Remove passkey");
+            var click = Kit.Click(Kit.Main.EntryContextMenu.Items, "Remove passkey");
             Assert.Contains("remove.example", Kit.Answer("Remove passkey", true));
+            Kit.Main.EndInvoke(click);
             Assert.Equal("", Kit.Read(pe, "KPEX_PASSKEY_PRIVATE_KEY_PEM"));
             Assert.Equal("", Kit.Read(pe, "KPEX_PASSKEY_CREDENTIAL_ID"));
             Assert.Equal("pw2", Kit.Read(pe, PwDefs.PasswordField));
@@ -50,8 +52,9 @@ namespace AlveTor.Tests
                 Assert.Equal(2, t.Result["count"]);
 
                 Kit.Select(a);
-                Kit.Click(Kit.Main.EntryContextMenu.Items, "Forget site decisions");
+                var click = Kit.Click(Kit.Main.EntryContextMenu.Items, "Forget site decisions");
                 Assert.StartsWith("1 remembered", Kit.Answer("CalvoLia Connect – CalvoLia Connect", true));
+                Kit.Main.EndInvoke(click);
 
                 t = br.Start("get-logins", get);
                 Assert.Contains("Forget A", Kit.Answer("Access request", false));
