@@ -70,6 +70,8 @@ namespace AlveTor.Tests
                     if (name == "Work laptop") break;
                     var box = Kit.Dialog(f => f.GetType() != typeof(Form) && f.Text.Contains("New connection"));   // a message box
                     Kit.Ui(() => box.Close());   // refused: the dialog stays open
+                    Kit.Wait(() => Kit.Ui(() => box.IsDisposed || !box.Visible));
+                    System.Threading.Thread.Sleep(300);   // lets the dialog's closing handler return
                 }
                 Assert.Equal("Work laptop", t.Result["id"]);
                 Assert.Equal(idKey, Kit.Ui(() => Kit.Db.CustomData.Get("KPXC_BROWSER_Work laptop")));
@@ -191,6 +193,29 @@ namespace AlveTor.Tests
                 var inner = new Dictionary<string, object> { { "action", "lock-database" } };
                 Assert.Equal("12", b.Call("get-databasehash", inner)["errorCode"]);
             }
+        }
+
+        [Fact]
+        public void TotpReadsEachStoredFormatAndSkipsSteam()
+        {
+            var totp = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "AlveTor").GetType("AlveTor.Totp");
+            Func<string[], string> code = f =>
+            {
+                var pe = new PwEntry(true, true);
+                for (int i = 0; i < f.Length; i += 2) pe.Strings.Set(f[i], new KeePassLib.Security.ProtectedString(false, f[i + 1]));
+                return (string)totp.GetMethod("Generate").Invoke(null, new object[] { pe, new DateTime(1970, 1, 1, 0, 0, 59, DateTimeKind.Utc) });
+            };
+            const string B32 = "GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ";   // RFC 6238's SHA-1 key
+            Assert.Equal("94287082", code(new[] { "TimeOtp-Secret-Base32", B32, "TimeOtp-Length", "8" }));
+            Assert.Equal("46119246", code(new[] { "TimeOtp-Secret-Hex", "3132333435363738393031323334353637383930313233343536373839303132",
+                "TimeOtp-Length", "8", "TimeOtp-Algorithm", "HMAC-SHA-256" }));
+            Assert.Equal("90693936", code(new[] { "TimeOtp-Secret", "1234567890123456789012345678901234567890123456789012345678901234",
+                "TimeOtp-Length", "8", "TimeOtp-Algorithm", "HMAC-SHA-512" }));
+            Assert.Equal("94287082", code(new[] { "otp", "otpauth://totp/x?secret=" + B32 + "&digits=8" }));
+            Assert.Equal("", code(new[] { "otp", "otpauth://totp/x?secret=" + B32 + "&encoder=steam" }));
+            Assert.Equal("287082", code(new[] { "otp", "key=" + B32 }));
+            Assert.Equal("94287082", code(new[] { "TOTP Seed", B32, "TOTP Settings", "30;8" }));
+            Assert.Equal("", code(new[] { "TOTP Seed", B32, "TOTP Settings", "30;S" }));
         }
     }
 }

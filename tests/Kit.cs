@@ -41,7 +41,7 @@ namespace AlveTor.Tests
             var t = new Thread(() => Program.Main(new[] { DbPath, "-pw:" + Password })) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            Kit.Wait(() => File.Exists(Socket) && Program.MainForm != null && Program.MainForm.IsHandleCreated
+            Kit.Wait(() => Kit.Listening(Socket) && Program.MainForm != null && Program.MainForm.IsHandleCreated
                 && Kit.Ui(() => Program.MainForm.ActiveDatabase.IsOpen));
         }
     }
@@ -73,6 +73,12 @@ namespace AlveTor.Tests
         {
             for (var end = DateTime.UtcNow.AddMilliseconds(ms); !cond(); Thread.Sleep(50))
                 if (DateTime.UtcNow > end) throw new TimeoutException();
+        }
+
+        public static bool Listening(string socket)
+        {
+            try { new Browser(socket).Dispose(); return true; }
+            catch (Exception) { return false; }
         }
 
         public static T Ui<T>(Func<T> f) { return (T)Main.Invoke(f); }
@@ -114,7 +120,8 @@ namespace AlveTor.Tests
                 return string.Join("\n", f.Controls.OfType<Label>().Select(l => l.Text)
                     .Concat(f.Controls.OfType<ListBox>().SelectMany(l => l.Items.Cast<object>().Select(o => o.ToString()))));
             });
-            Main.BeginInvoke(new Action(() => ((Button)(ok ? f.AcceptButton : f.CancelButton)).PerformClick()));
+            // as the button's click does; PerformClick does nothing while the form is still disabled
+            Main.BeginInvoke(new Action(() => f.DialogResult = ((Button)(ok ? f.AcceptButton : f.CancelButton)).DialogResult));
             return text;
         }
 

@@ -41,20 +41,29 @@ namespace AlveTor.Tests
             return Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()));
         }
 
+        static Process KeePass(out string socket)
+        {
+            string home = Kit.TempDir(), db = Path.Combine(home, "t.kdbx");
+            socket = Path.Combine(home, "sock");
+            Kit.NewDb(db);
+            var kp = Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, socket);
+            string s = socket;
+            Kit.Wait(() => Kit.Listening(s), 60000);
+            return kp;
+        }
+
         [Fact]
         public void KeePassLoadsThePluginWhichListensAnswersAndRemovesItsSocketOnExit()
         {
-            string home = Kit.TempDir(), socket = Path.Combine(home, "sock"), db = Path.Combine(home, "t.kdbx");
-            Kit.NewDb(db);
-            var kp = Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, socket);
+            string socket;
+            var kp = KeePass(out socket);
             try
             {
-                Kit.Wait(() => File.Exists(socket), 60000);
                 using (var b = new Browser(socket))
                     Assert.Equal("true", b.ChangeKeys()["success"]);
 
                 // the proxy relays a framed request to the running plugin and frames its reply
-                var proxy = Run("AlveTorProxy.exe", "", home, socket);
+                var proxy = Run("AlveTorProxy.exe", "", Path.GetDirectoryName(socket), socket);
                 var req = Frame("{\"action\":\"change-public-keys\",\"publicKey\":\"" + Convert.ToBase64String(new byte[32])
                     + "\",\"nonce\":\"" + Convert.ToBase64String(new byte[24]) + "\",\"clientID\":\"p\"}");
                 proxy.StandardInput.BaseStream.Write(req, 0, req.Length);
@@ -63,11 +72,29 @@ namespace AlveTor.Tests
                 Assert.Equal("AQAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", reply["nonce"]);
                 proxy.Kill();
 
-                Run("KeePass.exe", "-exit-all", home, socket).WaitForExit();
+                Run("KeePass.exe", "-exit-all", Path.GetDirectoryName(socket), socket).WaitForExit();
                 Assert.True(kp.WaitForExit(30000));
                 Assert.False(File.Exists(socket));
             }
             finally { if (!kp.HasExited) kp.Kill(); }
+        }
+
+        [Fact]
+        public void LockDatabaseLocksKeePassAndAnswersNotOpened()
+        {
+            string socket;
+            var kp = KeePass(out socket);
+            try
+            {
+                using (var b = new Browser(socket))
+                {
+                    b.ChangeKeys();
+                    Kit.Wait(() => b.Call("get-databasehash").ContainsKey("hash"));   // once the database is open
+                    Assert.Equal("1", b.Call("lock-database")["errorCode"]);
+                    Assert.Equal("1", b.Call("get-databasehash")["errorCode"]);
+                }
+            }
+            finally { kp.Kill(); }
         }
 
         [Fact]
