@@ -84,7 +84,7 @@ namespace AlveTor
             return new SubjectPublicKeyInfo(Alg, pub).GetEncoded();
         }
 
-        // ECDSA with SHA-256, DER-encoded as WebAuthn's ES256 wants.
+        // ECDSA with SHA-256, DER-encoded as WebAuthn's ES256 wants; BouncyCastle needs only d.
         public static byte[] Sign(byte[] d, byte[] pub, byte[] data)
         {
             var signer = SignerUtilities.GetSigner("SHA-256withECDSA");
