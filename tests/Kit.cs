@@ -59,12 +59,18 @@ namespace AlveTor.Tests
             return d;
         }
 
-        public static void NewDb(string path)
+        // The key of every test database.
+        private static CompositeKey Key()
         {
             var key = new CompositeKey();
             key.AddUserKey(new KcpPassword(KeePassHost.Password));
+            return key;
+        }
+
+        public static void NewDb(string path)
+        {
             var db = new PwDatabase();
-            db.New(IOConnectionInfo.FromPath(path), key);
+            db.New(IOConnectionInfo.FromPath(path), Key());
             db.Save(null);
             db.Close();
         }
@@ -125,11 +131,6 @@ namespace AlveTor.Tests
             return text;
         }
 
-        public static void NoDialog()
-        {
-            Assert.False(Ui(() => Application.OpenForms.Cast<Form>().Any(x => x.Visible && x.Text.StartsWith("CalvoLia Connect"))));
-        }
-
         // Clicks a plugin menu item without waiting for what it opens; EndInvoke waits for it.
         public static IAsyncResult Click(ToolStripItemCollection menu, string item)
         {
@@ -161,10 +162,8 @@ namespace AlveTor.Tests
 
         public static bool SavedHas(Func<PwDatabase, bool> test)
         {
-            var key = new CompositeKey();
-            key.AddUserKey(new KcpPassword(KeePassHost.Password));
             var db = new PwDatabase();
-            db.Open(IOConnectionInfo.FromPath(KeePassHost.DbPath), key, null);
+            db.Open(IOConnectionInfo.FromPath(KeePassHost.DbPath), Key(), null);
             try { return test(db); } finally { db.Close(); }
         }
 
