@@ -160,10 +160,29 @@ namespace AlveTor.Tests
             });
         }
 
-        public static bool SavedHas(Func<PwDatabase, bool> test)
+        // Opens another test database in KeePass beside the first, which stays the active one.
+        public static PwDatabase OpenSecond(string path)
+        {
+            NewDb(path);
+            return Ui(() =>
+            {
+                var first = Main.DocumentManager.ActiveDocument;
+                Main.OpenDatabase(IOConnectionInfo.FromPath(path), Key(), false);
+                var db = Db;
+                Main.MakeDocumentActive(first);
+                return db;
+            });
+        }
+
+        public static void Close(PwDatabase db)
+        {
+            Ui(() => { Main.DocumentManager.CloseDatabase(db); Main.UpdateUI(true, null, true, null, true, null, false); });
+        }
+
+        public static bool SavedHas(Func<PwDatabase, bool> test, string path = null)
         {
             var db = new PwDatabase();
-            db.Open(IOConnectionInfo.FromPath(KeePassHost.DbPath), Key(), null);
+            db.Open(IOConnectionInfo.FromPath(path ?? KeePassHost.DbPath), Key(), null);
             try { return test(db); } finally { db.Close(); }
         }
 

@@ -101,6 +101,32 @@ namespace AlveTor.Tests
         }
 
         [Fact]
+        public void ANewEntryBesideTheBestLoginOfAnotherDatabaseIsSavedInThatDatabase()
+        {
+            string path = Path.Combine(KeePassHost.Dir, "second.kdbx");
+            var second = Kit.OpenSecond(path);
+            try
+            {
+                using (var b = Browser.Paired())
+                {
+                    Kit.Ui(() =>
+                    {   // paired with both databases, with a login for the site in the second only
+                        second.CustomData.Set("KPXC_BROWSER_" + b.Id, b.IdKey);
+                        var pe = new PwEntry(true, true);
+                        pe.Strings.Set(PwDefs.UrlField, new KeePassLib.Security.ProtectedString(false, "https://two.example"));
+                        second.RootGroup.AddEntry(pe, true);
+                    });
+                    var t = b.Start("passkeys-register", Reg("two.example", "newcomer"));
+                    Kit.Answer("Save passkey", true);   // the new entry is preselected
+                    string id = Id(t.Result);
+                    Assert.True(Kit.SavedHas(db => db.RootGroup.GetEntries(true).Any(pe => pe.Strings.ReadSafe("KPEX_PASSKEY_CREDENTIAL_ID") == id
+                        && pe.ParentGroup.Uuid.Equals(db.RootGroup.Uuid)), path));
+                }
+            }
+            finally { Kit.Close(second); }
+        }
+
+        [Fact]
         public void RegisterRefusesABadOriginRpIdOrChallengeBeforeAnyDialog()
         {
             using (var b = Browser.Paired())

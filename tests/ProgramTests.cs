@@ -97,6 +97,30 @@ namespace AlveTor.Tests
         }
 
         [Fact]
+        public void ATempFolderOfAnotherUserIsNeitherListenedInNorConnectedTo()
+        {
+            string home = Kit.TempDir(), db = Path.Combine(home, "t.kdbx"), dir = Path.Combine(home, "calvolia-connect-" + Environment.UserName);
+            string socket = Path.Combine(dir, "de.calvolia.connect"), control;
+            Directory.CreateDirectory(dir);
+            Assert.Equal(0, Mono.Unix.Native.Syscall.chown(dir, 65534, 65534));   // nobody's; the tests run as root
+            Kit.NewDb(db);
+            var other = Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, null);
+            var kp = KeePass(out control);   // started just after, and listening
+            try { Assert.False(File.Exists(socket)); }
+            finally { other.Kill(); kp.Kill(); }
+
+            using (var listener = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified))
+            {
+                listener.Bind(new Mono.Unix.UnixEndPoint(socket));
+                listener.Listen(1);
+                Mono.Unix.Native.Syscall.chown(socket, 65534, 65534);
+                var proxy = Run("AlveTorProxy.exe", "", home, null);
+                proxy.StandardInput.Close();
+                Assert.Equal("not-running", Kit.Obj(Kit.Json.DeserializeObject(ReadFrame(proxy.StandardOutput.BaseStream)))["errorCode"]);
+            }
+        }
+
+        [Fact]
         public void ProxyWithNoPluginListeningWritesTheNotRunningErrorAndExits1()
         {
             string home = Kit.TempDir();

@@ -94,12 +94,14 @@ internal static class Proxy {
       if (!string.IsNullOrEmpty(c)) candidates.Add(c);
 
     foreach (string path in candidates) {
-      if (!File.Exists(path)) continue;
+      // a socket of another user, as in a temp folder another user made, is not connected to
+      if (!File.Exists(path) || !AlveTor.UnixSock.Owned(path)) continue;
+      Socket sock = null;
       try {
-        var sock = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+        sock = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
         sock.Connect(AlveTor.UnixSock.EndPoint(path));
         return new NetworkStream(sock, true);
-      } catch (Exception) { }
+      } catch (Exception) { if (sock != null) sock.Close(); }
     }
     return null;
   }

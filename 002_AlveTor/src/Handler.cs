@@ -677,7 +677,7 @@ namespace AlveTor
                 // A stored https URL is skipped for an http page, while a stored http URL still
                 // matches an https page.
                 if (u.Scheme == "https" && req.Scheme == "http") continue;
-                bool explicitPort = v.IndexOf("://", StringComparison.Ordinal) >= 0 && !u.IsDefaultPort;
+                bool explicitPort = !u.IsDefaultPort;
                 if (explicitPort && u.Port != req.Port) continue;
                 int score = domain * 2;
                 // A stored /login matches a request path of /login/step2 and adds one; a stored
@@ -1243,8 +1243,10 @@ namespace AlveTor
             // switches to that entry's own database.
             PwEntry target = sel < candidates.Count ? candidates[sel].Item1 : null;
             if (target != null) genDb = candidates[sel].Item2;
-            // a new entry goes into the group of the best candidate, else the plugin's group
+            // a new entry goes into the group of the best candidate, and so into that candidate's
+            // database, else the plugin's group
             PwGroup newGroup = candidates.Count > 0 && candidates[0].Item1.ParentGroup != null ? candidates[0].Item1.ParentGroup : null;
+            if (target == null && newGroup != null) genDb = candidates[0].Item2;
 
             // P-256 key pair and a random credential id
             byte[] pub;

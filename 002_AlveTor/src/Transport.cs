@@ -24,6 +24,12 @@ namespace AlveTor {
             var dir = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) {
                 dir = Path.Combine(Path.GetTempPath(), "calvolia-connect-" + Environment.UserName);
+                // in the shared temp folder a directory of another user is refused, and an own one
+                // gets owner-only rights again
+                if (Directory.Exists(dir)) {
+                    if (!UnixSock.Owned(dir)) { throw new UnauthorizedAccessException(dir + " belongs to another user"); }
+                    UnixSock.Chmod(dir, 448);
+                }
             }
             return Path.Combine(dir, Name);
         }

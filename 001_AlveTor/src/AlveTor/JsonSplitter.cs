@@ -79,6 +79,13 @@ namespace AlveTor {
         .Invoke(null, new object[] { path, Perm(mode) });
     }
 
+    // True when the file itself (a link is not followed) belongs to the user running this process.
+    public static bool Owned(string path) {
+      var info = Activator.CreateInstance(T("Mono.Unix.UnixSymbolicLinkInfo"), path);
+      var owner = info.GetType().GetProperty("OwnerUserId").GetValue(info, null);
+      return Convert.ToInt64(owner) == Convert.ToInt64(T("Mono.Unix.Native.Syscall").GetMethod("getuid").Invoke(null, null));
+    }
+
     // Returns the previous umask, so the caller can cap socket creation mode and restore it afterwards.
     public static int Umask(int mode) {
       var ret = T("Mono.Unix.Native.Syscall").GetMethod("umask").Invoke(null, new object[] { Perm(mode) });
