@@ -40,12 +40,19 @@ namespace AlveTor.Tests
             return Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()));
         }
 
+        // KeePass with a new test database in home.
+        static Process KeePass(string home, string socket)
+        {
+            string db = Path.Combine(home, "t.kdbx");
+            Kit.NewDb(db);
+            return Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, socket);
+        }
+
         static Process KeePass(out string socket)
         {
-            string home = Kit.TempDir(), db = Path.Combine(home, "t.kdbx");
+            string home = Kit.TempDir();
             socket = Path.Combine(home, "sock");
-            Kit.NewDb(db);
-            var kp = Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, socket);
+            var kp = KeePass(home, socket);
             string s = socket;
             Kit.Wait(() => Kit.Listening(s), 60000);
             return kp;
@@ -99,12 +106,11 @@ namespace AlveTor.Tests
         [Fact]
         public void ATempFolderOfAnotherUserIsNeitherListenedInNorConnectedTo()
         {
-            string home = Kit.TempDir(), db = Path.Combine(home, "t.kdbx"), dir = Path.Combine(home, "calvolia-connect-" + Environment.UserName);
+            string home = Kit.TempDir(), dir = Path.Combine(home, "calvolia-connect-" + Environment.UserName);
             string socket = Path.Combine(dir, "de.calvolia.connect"), control;
             Directory.CreateDirectory(dir);
             Assert.Equal(0, Mono.Unix.Native.Syscall.chown(dir, 65534, 65534));   // nobody's; the tests run as root
-            Kit.NewDb(db);
-            var other = Run("KeePass.exe", "\"" + db + "\" -pw:" + KeePassHost.Password, home, null);
+            var other = KeePass(home, null);
             var kp = KeePass(out control);   // started just after, and listening
             try { Assert.False(File.Exists(socket)); }
             finally { other.Kill(); kp.Kill(); }
