@@ -28,7 +28,7 @@ namespace AlveTor {
                 // gets owner-only rights again
                 if (Directory.Exists(dir)) {
                     if (!UnixSock.Owned(dir)) { throw new UnauthorizedAccessException(dir + " belongs to another user"); }
-                    UnixSock.Chmod(dir, 448);
+                    UnixSock.Chmod(dir, UnixSock.S_IRWXU);
                 }
             }
             return Path.Combine(dir, Name);
@@ -81,13 +81,13 @@ namespace AlveTor {
         private void StartUnix() {
             unixPath = UnixSocketPath();
             var dir = Path.GetDirectoryName(unixPath);
-            if (!Directory.Exists(dir)) { Directory.CreateDirectory(dir); UnixSock.Chmod(dir, 448); }
+            if (!Directory.Exists(dir)) { Directory.CreateDirectory(dir); UnixSock.Chmod(dir, UnixSock.S_IRWXU); }
             if (File.Exists(unixPath)) { File.Delete(unixPath); }
             unixListener = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
-            var old = UnixSock.Umask(0x3F); // owner-only right from creation
+            var old = UnixSock.Umask(UnixSock.S_IRWXG | UnixSock.S_IRWXO); // owner-only right from creation
             try { unixListener.Bind(UnixSock.EndPoint(unixPath)); }
             finally { UnixSock.Umask(old); }
-            UnixSock.Chmod(unixPath, 384);
+            UnixSock.Chmod(unixPath, UnixSock.S_IRUSR | UnixSock.S_IWUSR);
             unixListener.Listen(8);
         }
 
