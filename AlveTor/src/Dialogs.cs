@@ -13,7 +13,7 @@ namespace AlveTor {
 
         private static Form NewForm(string title, int w, int h) {
             return new Form {
-                Text = "CalvoLia Connect – " + title,
+                Text = TitlePrefix + " – " + title,
                 ClientSize = new Size(w, h),
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,

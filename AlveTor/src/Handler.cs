@@ -192,12 +192,12 @@ namespace AlveTor
                 res["version"] = Version;
                 res["success"] = "true";
                 res["nonce"] = Convert.ToBase64String(respNonce);
-                string rj = json.Serialize(res);
+                string replyJson = json.Serialize(res);
                 // Sealed with the same key pair that opened the request, under the response nonce.
-                byte[] rp = Nacl.Box(Encoding.UTF8.GetBytes(rj), respNonce, c.Pk, c.MySk);
+                byte[] box = Nacl.Box(Encoding.UTF8.GetBytes(replyJson), respNonce, c.Pk, c.MySk);
                 return json.Serialize(new Dictionary<string, object> {
                     { "action", action },
-                    { "message", Convert.ToBase64String(rp) },
+                    { "message", Convert.ToBase64String(box) },
                     { "nonce", Convert.ToBase64String(respNonce) } });
             }
             catch (ProtoError pe)
@@ -441,16 +441,16 @@ namespace AlveTor
             if (remembered.Count == 0) throw new ProtoError(E_NO_LOGINS, "No logins found");
             var entries = new List<object>();
             // Better scores first, then by title as the user sees it.
-            foreach (var f in remembered.OrderByDescending(x => x.Item3).ThenBy(x => Field(x.Item1, x.Item2, "Title")))
+            foreach (var f in remembered.OrderByDescending(x => x.Item3).ThenBy(x => Field(x.Item1, x.Item2, PwDefs.TitleField)))
             {
                 PwEntry pe = f.Item1;
                 // Every returned entry is granted on this channel; get-totp and updates in
                 // set-login check this set.
                 c.Granted.Add(Id(pe));
                 entries.Add(new Dictionary<string, object> {
-                    { "name", Field(pe, f.Item2, "Title") },
-                    { "login", Field(pe, f.Item2, "UserName") },
-                    { "password", Field(pe, f.Item2, "Password") },
+                    { "name", Field(pe, f.Item2, PwDefs.TitleField) },
+                    { "login", Field(pe, f.Item2, PwDefs.UserNameField) },
+                    { "password", Field(pe, f.Item2, PwDefs.PasswordField) },
                     { "uuid", Id(pe) },
                     { "group", pe.ParentGroup != null ? pe.ParentGroup.Name : "" },
                     { "totp", Totp.Generate(pe, DateTime.UtcNow) },
@@ -510,7 +510,7 @@ namespace AlveTor
                 db = hit.Item2;
                 // the password of an existing entry never changes without asking
                 if (!Dialogs.Confirm(host.MainWindow, Dialogs.T("Update entry", "Eintrag aktualisieren"),
-                    string.Format(Dialogs.T("Update the password of \"{0}\" ({1})?", "Passwort von \"{0}\" ({1}) aktualisieren?"), Field(pe, db, "Title"), login)))
+                    string.Format(Dialogs.T("Update the password of \"{0}\" ({1})?", "Passwort von \"{0}\" ({1}) aktualisieren?"), Field(pe, db, PwDefs.TitleField), login)))
                     throw new ProtoError(E_DENIED, "Action cancelled or denied");
                 // A history copy keeps the old password before it is overwritten below.
                 pe.CreateBackup(db);
@@ -542,7 +542,7 @@ namespace AlveTor
             MainForm w = host.MainWindow;
             // Invoke blocks this thread until the action has run on the UI thread, so the values
             // captured by the lambda are ready when it returns.
-            if (w.InvokeRequired) w.Invoke((Delegate)a); else a();
+            if (w.InvokeRequired) w.Invoke(a); else a();
         }
 
         private PwDatabase ActiveDb()
@@ -947,7 +947,7 @@ namespace AlveTor
                     // Targets are other entries of the same database without a passkey, with the
                     // same user name (trimmed, case ignored) and a URL or relying party under that
                     // domain.
-                    var targets = all.Where(pe => ReferenceEquals(pe, src) == false
+                    var targets = all.Where(pe => !ReferenceEquals(pe, src)
                         && pe.Strings.Get(PK_PEM) == null
                         && SameUser(pe, user)
                         && SiteHosts(pe).Any(h => Registrable(h) == reg)).ToList();
@@ -1384,10 +1384,9 @@ namespace AlveTor
             byte[] authData = Concat(Sha256(Encoding.UTF8.GetBytes(rpId)), new[] { fl }, new byte[4]);
             byte[] clientData = ClientData("webauthn.get", challenge, origin);
             // public key from the PEM, else derived from the private key
-            string wk = chosen.Strings.ReadSafe(PK_PEM);
             // The signed data is the authenticator data followed by the SHA-256 of the client data
             // JSON.
-            byte[] sig = P256.Sign(d, P256.PublicFromPem(wk) ?? P256.PublicKey(d),
+            byte[] sig = P256.Sign(d, P256.PublicFromPem(pem) ?? P256.PublicKey(d),
                 Concat(authData, Sha256(clientData)));
             string cred = chosen.Strings.ReadSafe(PK_CRED_ID);
             // userHandle is returned as stored, already in base64url.
@@ -1439,7 +1438,7 @@ namespace AlveTor
             if (!Dialogs.Confirm(host.MainWindow, Dialogs.T("Delete passkey", "Passkey löschen"),
                 string.Format(Dialogs.T("Delete the passkey of \"{0}\" for {1} from KeePass?\r\n\r\nEntry: {2}\r\n\r\nAlso remove it in the website's account settings, otherwise the website keeps offering it.",
                     "Passkey von \"{0}\" für {1} aus KeePass löschen?\r\n\r\nEintrag: {2}\r\n\r\nEntfernen Sie ihn auch in den Kontoeinstellungen der Website, sonst bietet sie ihn weiter an."),
-                    hit.Item1.Strings.ReadSafe(PK_USERNAME), hit.Item1.Strings.ReadSafe(PK_RP), Field(hit.Item1, hit.Item2, "Title")), 70))
+                    hit.Item1.Strings.ReadSafe(PK_USERNAME), hit.Item1.Strings.ReadSafe(PK_RP), Field(hit.Item1, hit.Item2, PwDefs.TitleField)), 70))
                 throw new ProtoError(E_PK_CANCELED, "Request canceled");
             RemovePasskey(hit.Item2, hit.Item1);
             // RemovePasskey doesn't save, so the save happens here.
