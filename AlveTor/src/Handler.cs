@@ -677,8 +677,7 @@ namespace AlveTor
                 // A stored https URL is skipped for an http page, while a stored http URL still
                 // matches an https page.
                 if (u.Scheme == "https" && req.Scheme == "http") continue;
-                bool explicitPort = !u.IsDefaultPort;
-                if (explicitPort && u.Port != req.Port) continue;
+                if (!u.IsDefaultPort && u.Port != req.Port) continue;
                 int score = domain * 2;
                 // A stored /login matches a request path of /login/step2 and adds one; a stored
                 // root path "/" never adds.
